@@ -103,7 +103,7 @@ namespace ANetHelper {
             }
 
             // event handler class was defined already
-            if ((classType = mb.GetType(typeTarget.GUID.ToString(), false, true)) != null) {
+            if ((classType = mb.GetType(typeTarget.TypeHandle.Value.ToString(), false, true)) != null) {
                 return classType;
             }
 
@@ -121,7 +121,7 @@ namespace ANetHelper {
             }
 
             // create event handler class
-            newTypeBuilder = mb.DefineType(typeTarget.GUID.ToString(), TypeAttributes.Public, parentType);
+            newTypeBuilder = mb.DefineType(typeTarget.TypeHandle.Value.ToString(), TypeAttributes.Public, parentType);
             newConstructorBuilder = newTypeBuilder.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, new Type[] { typeof(object) });
             ilConstructor = newConstructorBuilder.GetILGenerator();
             parconst = parentType.GetConstructor(new Type[] { typeof(object) });
