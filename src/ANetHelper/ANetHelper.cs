@@ -250,7 +250,7 @@ namespace ANetHelper {
                 BindingFlags flags = BindingFlags.IgnoreCase | BindingFlags.DeclaredOnly | BindingFlags.Static | BindingFlags.Public;
 
                 // GetDelegateForFunctionPointer is not available in .NET F/W 1.0 or 1.1
-                if (classType.GetMethod("GetDelegateForFunctionPointer", flags) == null) {
+                if (classType.GetMethod("GetDelegateForFunctionPointer", flags, null, new Type[] { typeof(IntPtr), typeof(Type) }, null) == null) {
                     throw new Exception("ATEasy procedure callback requires .NET Framework 2.0 or later.");
                 }
 
