@@ -464,7 +464,7 @@ namespace ANetHelper {
 
                         // Get child nodes in MSDN sequence
                         summaryNode = assemblyMember.SelectSingleNode("summary");
-                        returnsNode = assemblyMember.SelectSingleNode("return");
+                        returnsNode = assemblyMember.SelectSingleNode("returns");
                         remarksNode = assemblyMember.SelectSingleNode("remarks");
                         exampleNode = assemblyMember.SelectSingleNode("example");
 
