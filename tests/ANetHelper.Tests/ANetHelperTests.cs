@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.Remoting;
 using ANetHelper.Stubs;
@@ -18,8 +17,8 @@ namespace ANetHelper.Tests {
         readonly INetHelper netHelper = new ANetHelper();
         readonly string sFile = typeof(Gauge).Assembly.Location;
 
-        ObjectHandle NewGauge(uint uLimit) {
-            object[] args = { uLimit };
+        ObjectHandle NewGauge(int iLimit) {
+            object[] args = { iLimit };
             return (ObjectHandle)netHelper.CreateInstance(sFile, "Example.Gauge", new object[] { DWORD, null }, ref args);
         }
 
@@ -35,9 +34,7 @@ namespace ANetHelper.Tests {
 
         [Fact]
         public void CreateInstanceConvertsTheConstructorArgument() {
-            object[] args = { 42 };
-            ObjectHandle oh = (ObjectHandle)netHelper.CreateInstance(sFile, "Example.Gauge", new object[] { DWORD, null }, ref args);
-            Assert.Equal(42u, ((Gauge)oh.Unwrap()).Limit);
+            Assert.Equal(42u, ((Gauge)NewGauge(42).Unwrap()).Limit);
         }
 
         [Fact]
