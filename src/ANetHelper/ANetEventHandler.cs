@@ -77,7 +77,7 @@ namespace ANetHelper {
                     iLGenerator.Emit(OpCodes.Stelem_Ref);
                 }
 
-                iLGenerator.Emit(OpCodes.Ldstr, typeTarget.Name + "." +"On" + ei.Name);
+                iLGenerator.Emit(OpCodes.Ldstr, typeTarget.Name + ".On" + ei.Name);
                 iLGenerator.Emit(OpCodes.Ldloc_0);
                 iLGenerator.Emit(OpCodes.Ldarg_0);
                 iLGenerator.Emit(OpCodes.Call, NotifyComHandlerMethodInfo);

@@ -188,8 +188,7 @@ namespace ANetHelper {
             // array
             if ((usType & 0x8000) != 0) {
                 usType &= 0x7fff;
-                Array newarray = Array.CreateInstance(GetTypeFromParamType(usType, ot, bForDescription), 0);
-                return newarray.GetType();
+                return Array.CreateInstance(GetTypeFromParamType(usType, ot, bForDescription), 0).GetType();
             }
 
             // basic type
@@ -207,7 +206,7 @@ namespace ANetHelper {
 
             // in descriptor mode, STYPE_OBJECT can't be changed to managed handle class
             if (bForDescription) {
-                return aot[(int)usType];
+                return aot[usType];
             }
 
             // can not convert specified type
@@ -320,7 +319,7 @@ namespace ANetHelper {
 
         
         public static XmlDocument LoadAssemblyComments(Assembly a) {
-            System.Threading.Monitor.Enter(_assemblyDocs.SyncRoot);
+            Monitor.Enter(_assemblyDocs.SyncRoot);
             try {
                 if (!_assemblyDocs.ContainsKey(a.FullName)) {
                     string p = DetermineXmlPath(a);
@@ -336,7 +335,7 @@ namespace ANetHelper {
                     return (XmlDocument)_assemblyDocs[a.FullName];
                 }
             } finally {
-                System.Threading.Monitor.Exit(_assemblyDocs.SyncRoot);
+                Monitor.Exit(_assemblyDocs.SyncRoot);
             }
         }
 
@@ -359,7 +358,7 @@ namespace ANetHelper {
 
         private static string CreateParamsDescription(ParameterInfo[] parameters) {
 
-            System.Text.StringBuilder paramsSb = new System.Text.StringBuilder();
+            StringBuilder paramsSb = new StringBuilder();
             if (parameters.Length > 0) {
                 paramsSb.Append("(");
                 for (int i = 0; i < parameters.Length; i++) {
