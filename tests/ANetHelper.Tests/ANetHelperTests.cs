@@ -7,10 +7,10 @@ using Example;
 using Xunit;
 
 namespace ANetHelper.Tests {
-    // The jobs of INetHelper as the host calls them, then the rules that they rest on
+    // INetHelper as the host calls it, then the rules that its calls rest on
     public class ANetHelperTests {
 
-        const ushort WORD = 6, DWORD = 9, PROCEDURE = 19, OBJECT = 20;
+        const ushort CHAR = 2, WORD = 6, WCHAR = 7, DWORD = 9, DOUBLE = 11, STRING = 15, PROCEDURE = 19, OBJECT = 20;
         const int bfInstance = (int)(BindingFlags.Public | BindingFlags.Instance);
         const int bfStatic = (int)(BindingFlags.Public | BindingFlags.Static);
 
@@ -49,8 +49,8 @@ namespace ANetHelper.Tests {
         [Theory]
         [InlineData(WORD, null, 65, (ushort)65)]
         [InlineData(DWORD, null, 65, 65u)]
-        [InlineData((ushort)2, null, 65, (sbyte)65)]
-        [InlineData((ushort)7, null, 65, 'A')]
+        [InlineData(CHAR, null, 65, (sbyte)65)]
+        [InlineData(WCHAR, null, 65, 'A')]
         [InlineData(OBJECT, typeof(DayOfWeek), 3, DayOfWeek.Wednesday)]
         [InlineData(WORD, null, new object[] { 1, 2 }, new ushort[] { 1, 2 })]
         public void ArgumentsConvertFromATEasyTypeCodes(ushort usType, Type ot, object arg, object objExpected) {
@@ -66,10 +66,10 @@ namespace ANetHelper.Tests {
 
             // a struct result and a class-typed out argument come back as ObjectHandles
             args = new object[] { 2.0 };
-            ObjectHandle ohResult = (ObjectHandle)netHelper.InvokeMember3(typeof(TimeSpan), "FromSeconds", (int)BindingFlags.InvokeMethod | bfStatic, new object[] { (ushort)11, null }, ref args);
+            ObjectHandle ohResult = (ObjectHandle)netHelper.InvokeMember3(typeof(TimeSpan), "FromSeconds", (int)BindingFlags.InvokeMethod | bfStatic, new object[] { DOUBLE, null }, ref args);
             Assert.Equal(TimeSpan.FromSeconds(2), ohResult.Unwrap());
             args = new object[] { "1.2", null };
-            netHelper.InvokeMember3(typeof(Version), "TryParse", (int)BindingFlags.InvokeMethod | bfStatic, new object[] { (ushort)15, null, OBJECT, null }, ref args);
+            netHelper.InvokeMember3(typeof(Version), "TryParse", (int)BindingFlags.InvokeMethod | bfStatic, new object[] { STRING, null, OBJECT, null }, ref args);
             Assert.Equal(new Version(1, 2), ((ObjectHandle)args[1]).Unwrap());
         }
 
